@@ -94,8 +94,8 @@ namespace Jaldefen.Mve.Visualization
 				for (int j = 0; j < rows; j++)
 				{
 					int ElevationValue = (int)Resolution[2] * readNextElevation(pos);
-					int x = (int)firstPoint[0];
-					int y = (int)(firstPoint[1] + j * Resolution[1]);
+					int x = (int)Math.Round(firstPoint[0]);
+					int y = (int)Math.Round(firstPoint[1] + j * Resolution[1]);
 					output[i * rows + j] = new Point3D(x, y, ElevationValue);
 
 					pos += 6;
