@@ -19,7 +19,6 @@ namespace Jaldefen.Mve
                 return 1;
             }
 
-            List<string> names = new List<string>();
             List<Module> modules = new List<Module>();
             Queue<InPort> filePorts = new Queue<InPort>();
             string name = args[0];
@@ -48,7 +47,6 @@ namespace Jaldefen.Mve
                             }
                         }
 
-                        names.Add(arg);
                         modules.Add(module);
                     }
                     else if (filePorts.Count > 0)
@@ -66,7 +64,7 @@ namespace Jaldefen.Mve
 
                 for (int i = 0; i < modules.Count; i++)
                 {
-                    name = names[i];
+                    name = modules[i].GetType().Name;
                     modules[i].Execute();
                 }
             }
