@@ -31,9 +31,9 @@ namespace Jaldefen.Mve
 
                     if (type != null && type.IsSubclassOf(typeof(Module)))
                     {
+                        RequireFiles(filePorts);
                         name = arg;
                         Module module = (Module)Activator.CreateInstance(type);
-                        filePorts.Clear();
 
                         foreach (InPort port in module.InPorts)
                         {
@@ -62,6 +62,8 @@ namespace Jaldefen.Mve
                     }
                 }
 
+                RequireFiles(filePorts);
+
                 for (int i = 0; i < modules.Count; i++)
                 {
                     name = modules[i].GetType().Name;
@@ -75,6 +77,14 @@ namespace Jaldefen.Mve
             }
 
             return 0;
+        }
+
+        private static void RequireFiles(Queue<InPort> filePorts)
+        {
+            if (filePorts.Count > 0)
+            {
+                throw new ArgumentException("no FILE for in-port '" + filePorts.Peek().Name + "'");
+            }
         }
     }
 }

@@ -35,12 +35,12 @@ namespace Jaldefen.Mve.Tests
 
         /// <summary>
         /// Writes a USGS DEM in 1024-character records: profile i starts at x 500060 + 30 i, y 4100010,
-        /// rows 30 apart, with the elevations that elevation(i, j) gives.
+        /// rows 30 apart, with the elevations that elevation(i, j) gives in steps of 0.5.
         /// </summary>
         private string WriteDem(int cols, int rows, Func<int, int, int> elevation)
         {
             StringBuilder text = new StringBuilder(new string(' ', 528) + "     2     2");
-            text.Append(' ', 816 - text.Length).AppendFormat("0.300000E+020.300000E+020.100000E+01{0,6}{1,6}", 1, cols);
+            text.Append(' ', 816 - text.Length).AppendFormat("0.300000E+020.300000E+020.500000E+00{0,6}{1,6}", 1, cols);
             text.Append(' ', 1024 - text.Length);
             for (int i = 0; i < cols; i++)
             {
@@ -70,41 +70,64 @@ namespace Jaldefen.Mve.Tests
         {
             string ply = Path.Combine(dir, "out.ply");
 
-            Assert.Equal(0, Program.Main(new[] { "DEMLoader", WriteDem(2, 150, (i, j) => 100 * i + j), "PLYSaver", ply }));
+            // 316 rows fill a profile's two records exactly
+            Assert.Equal(0, Program.Main(new[] { "DEMLoader", WriteDem(2, 316, (i, j) => 100 * i + j), "PLYSaver", ply }));
 
             string[] vertices = Vertices(ply);
-            Assert.Contains("element vertex 300", File.ReadAllLines(ply));
+            Assert.Contains("element vertex 632", File.ReadAllLines(ply));
             Assert.Equal("500060 4100010 0", vertices[0]);
-            Assert.Equal("500060 4104480 149", vertices[149]);
-            Assert.Equal("500090 4100040 101", vertices[151]);
+            Assert.Equal("500060 4104480 74.5", vertices[149]);
+            Assert.Equal("500090 4100040 50.5", vertices[317]);
         }
 
         [Fact]
         public void DemToJpg()
         {
             string jpg = Path.Combine(dir, "out.jpg");
+            string dem = WriteDem(32, 146, (i, j) => i < 16 ? 0 : 5000);
 
-            Assert.Equal(0, Program.Main(new[] { "DEM2JPG", WriteDem(24, 16, (i, j) => i < 12 ? 0 : 5000), jpg }));
+            Assert.Equal(0, Program.Main(new[] { "DEM2JPG", dem, jpg }));
 
             using (Bitmap image = new Bitmap(jpg))
             {
-                Assert.Equal(24, image.Width);
-                Assert.Equal(16, image.Height);
-                Color low = image.GetPixel(2, 8);
-                Color high = image.GetPixel(21, 8);
+                Assert.Equal(32, image.Width);
+                Assert.Equal(146, image.Height);
+                Color low = image.GetPixel(12, 8);
+                Color high = image.GetPixel(28, 8);
                 Assert.True(Math.Abs(low.R - high.R) + Math.Abs(low.G - high.G) + Math.Abs(low.B - high.B) > 200);
             }
+
+            // the start wants both file names; the module waits for both, whichever port is linked first
+            File.Delete(jpg);
+            Assert.Equal(1, Program.Main(new[] { "DEM2JPG", dem }));
+            DEM2JPG waiting = new DEM2JPG();
+            Link(waiting, jpg, "JPG filename");
+            waiting.Execute();
+            DEM2JPG module = new DEM2JPG();
+            Link(module, dem, "DEM filename");
+            module.Execute();
+            Link(module, jpg, "JPG filename");
+            module.Execute();
+            Assert.True(File.Exists(jpg));
         }
 
         [Fact]
         public void PlyToPly()
         {
-            string input = WriteFile("in.ply", "ply\nformat ascii 1.0\nelement vertex 2\nproperty float x\nproperty float y\nend_header\n1 2 3\n 4  5 \n");
+            string input = WriteFile("in.ply", "ply\nformat ascii 1.0\nelement vertex 2\nproperty float x\nproperty float y\nend_header\n1.5 2 -3.25\n 4  5 \n");
             string ply = Path.Combine(dir, "out.ply");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("cs-CZ");
+            try
+            {
+                Assert.Equal(0, Program.Main(new[] { "PLYLoader", input, "PLYSaver", ply }));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
-            Assert.Equal(0, Program.Main(new[] { "PLYLoader", input, "PLYSaver", ply }));
-
-            Assert.Equal(new[] { "1 2 3", "4 5 0" }, Vertices(ply));
+            Assert.Equal(new[] { "1.5 2 -3.25", "4 5 0" }, Vertices(ply));
         }
 
         [Fact]
@@ -112,16 +135,16 @@ namespace Jaldefen.Mve.Tests
         {
             string ply = Path.Combine(dir, "out.ply");
 
-            Assert.Equal(0, Program.Main(new[] { "PTSLoader", WriteFile("in.pts", "2\n7 8 9\n10 11\n"), "PLYSaver", ply }));
+            Assert.Equal(0, Program.Main(new[] { "PTSLoader", WriteFile("in.pts", "2\n7.5 8 9\n10 11\n"), "PLYSaver", ply }));
 
-            Assert.Equal(new[] { "7 8 9", "10 11 0" }, Vertices(ply));
+            Assert.Equal(new[] { "7.5 8 9", "10 11 0" }, Vertices(ply));
         }
 
-        private static OutPort Link(Module module, string path)
+        private static OutPort Link(Module module, string path, string port = "filename")
         {
-            OutPort file = new OutPort("filename", typeof(MveString));
+            OutPort file = new OutPort(port, typeof(MveString));
             file.Data = new MveString(path);
-            module.GetInPort("filename").Link = file;
+            module.GetInPort(port).Link = file;
             return file;
         }
 
@@ -162,11 +185,14 @@ namespace Jaldefen.Mve.Tests
         [InlineData(0, 255, 0, 0)]
         [InlineData(85, 0, 255, 0)]
         [InlineData(170, 0, 0, 255)]
+        [InlineData(234, 255, 0, 126)]
+        [InlineData(255, 255, 0, 0)]
         public void HsbColorToRgb(int hue, int red, int green, int blue)
         {
             Color color = new HSBColor(hue, 255, 255);
 
             Assert.Equal(Color.FromArgb(red, green, blue).ToArgb(), color.ToArgb());
+            Assert.Equal(hue % 255, HSBColor.FromRGB(color).H);
         }
     }
 }

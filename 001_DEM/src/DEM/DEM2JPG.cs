@@ -79,7 +79,7 @@ namespace Jaldefen.Mve.Visualization
                 readPoints();
             }
 
-            if(findNewFile == true || newJPGFile)
+            if((findNewFile == true || newJPGFile) && output != null && JPGFileName != null)
             {
                 newJPGFile = false;
                 makeJPG();
@@ -113,13 +113,13 @@ namespace Jaldefen.Mve.Visualization
 
                 for (int j = 0; j < rows; j++)
                 {
-                    int elevation = (int)resolution[2] * readNextElevation(buffer_pos); 
+                    double elevation = resolution[2] * readNextElevation(buffer_pos); 
                     int x_coord = (int)firstPoint[0];
                     int y_coord = (int)(firstPoint[1] + (j) * resolution[1]);
                     output[i*rows+j] = new Point3D(x_coord, y_coord, elevation);
                     buffer_pos += 6;
                     
-                    if(buffer_pos>=1019)
+                    if(buffer_pos>=1019 && j < rows - 1)
                     {
                         reader.ReadBlock(buffer, 0, 1024);
                         buffer_pos = 0;
@@ -239,6 +239,7 @@ namespace Jaldefen.Mve.Visualization
 
             switch (nSection)
             {
+                case 6:
                 case 0:
                     retval = Color.FromArgb(hsbColor.A, hsbColor.B, byR2, byR0);
                     break;
@@ -309,8 +310,8 @@ namespace Jaldefen.Mve.Visualization
             // get H
             retval.H = (byte)(dH * 42.5d);
 
-            if (retval.H < 0)
-                retval.H = (byte)(retval.H + 255);
+            if (dH < 0)
+                retval.H = (byte)(dH * 42.5d + 255);
 
             return retval;
         }

@@ -93,14 +93,14 @@ namespace Jaldefen.Mve.Visualization
 
 				for (int j = 0; j < rows; j++)
 				{
-					int ElevationValue = (int)Resolution[2] * readNextElevation(pos);
+					double ElevationValue = Resolution[2] * readNextElevation(pos);
 					int x = (int)Math.Round(firstPoint[0]);
 					int y = (int)Math.Round(firstPoint[1] + j * Resolution[1]);
 					output[i * rows + j] = new Point3D(x, y, ElevationValue);
 
 					pos += 6;
 
-					if (pos >= 1019)
+					if (pos >= 1019 && j < rows - 1)
 					{
 						reader.ReadBlock(buffer, 0, 1024);
 						pos = 0;

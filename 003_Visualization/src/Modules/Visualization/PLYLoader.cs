@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Globalization;
 using Jaldefen.Mve.Core;
 using Jaldefen.Mve.Strings;
 using System.IO;
@@ -102,7 +103,7 @@ namespace Jaldefen.Mve.Visualization
             {
                 line = file.ReadLine().Trim();
                 string[] numbers = regex.Split(line);
-                output[k] = new Point3D(Int32.Parse(numbers[0]), Int32.Parse(numbers[1]), (numbers.Length < 3) ? 0 : Int32.Parse(numbers[2]));
+                output[k] = new Point3D(Double.Parse(numbers[0], CultureInfo.InvariantCulture), Double.Parse(numbers[1], CultureInfo.InvariantCulture), (numbers.Length < 3) ? 0 : Double.Parse(numbers[2], CultureInfo.InvariantCulture));
                 k++;
             }
             file.Close();

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -69,7 +70,7 @@ namespace Jaldefen.Mve.Visualization
                 line = sr.ReadLine().Trim();
                 elements = regex.Split(line);
 
-                _output[i] = new Point3D(int.Parse(elements[0]), int.Parse(elements[1]), elements.Length < 3 ? 0 : int.Parse(elements[2]));
+                _output[i] = new Point3D(double.Parse(elements[0], CultureInfo.InvariantCulture), double.Parse(elements[1], CultureInfo.InvariantCulture), elements.Length < 3 ? 0 : double.Parse(elements[2], CultureInfo.InvariantCulture));
             }
 
             sr.Close();

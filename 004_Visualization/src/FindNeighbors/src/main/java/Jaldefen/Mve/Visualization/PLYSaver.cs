@@ -52,9 +52,9 @@ namespace Jaldefen.Mve.Visualization
 
                 for (int i = 0; i < this.data.Count; i++)
                 {
-                    file.Write(((Point3D)this.data[i]).X + " ");
-                    file.Write(((Point3D)this.data[i]).Y + " ");
-                    file.WriteLine(((Point3D)this.data[i]).Z);
+                    file.Write(((Point3D)this.data[i]).X.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
+                    file.Write(((Point3D)this.data[i]).Y.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
+                    file.WriteLine(((Point3D)this.data[i]).Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 file.Close();
