@@ -1,7 +1,7 @@
 using System;
 using Jaldefen.Mve.Core;
 using Jaldefen.Mve.Strings;
-using Cv=System.Globalization;
+using System.Globalization;
 using System.Windows.Forms;
 using System.IO;
 
@@ -130,11 +130,11 @@ namespace Jaldefen.Mve.Visualization
 			double[] Resolution = new double[3];
 
 			// using NumberFormatInfo for parsing value without localization
-			Cv::NumberFormatInfo provider = new Cv::CultureInfo("en-US", false).NumberFormat;
+			NumberFormatInfo provider = new CultureInfo("en-US", false).NumberFormat;
 
-			Resolution[0] = Double.Parse(new String(buffer, 816, 12), Cv::NumberStyles.Float, provider);
-			Resolution[1] = Double.Parse(new String(buffer, 828, 12), Cv::NumberStyles.Float, provider);
-			Resolution[2] = Double.Parse(new String(buffer, 840, 12), Cv::NumberStyles.Float, provider);
+			Resolution[0] = Double.Parse(new String(buffer, 816, 12), NumberStyles.Float, provider);
+			Resolution[1] = Double.Parse(new String(buffer, 828, 12), NumberStyles.Float, provider);
+			Resolution[2] = Double.Parse(new String(buffer, 840, 12), NumberStyles.Float, provider);
 
 			return Resolution;
 		}
@@ -163,10 +163,10 @@ namespace Jaldefen.Mve.Visualization
 			double[] position = new double[2];
 
 			// using NumberFormatInfo for parsing value without localization
-			Cv::NumberFormatInfo provider = new Cv::CultureInfo("en-US", false).NumberFormat;
+			NumberFormatInfo provider = new CultureInfo("en-US", false).NumberFormat;
 
-			position[0] = Double.Parse(new String(buffer, 24, 20), Cv::NumberStyles.Float, provider) * Math.Pow(10, int.Parse(new String(buffer, 45, 3)));
-			position[1] = Double.Parse(new String(buffer, 48, 20), Cv::NumberStyles.Float, provider) * Math.Pow(10, int.Parse(new String(buffer, 69, 3)));
+			position[0] = Double.Parse(new String(buffer, 24, 20), NumberStyles.Float, provider) * Math.Pow(10, int.Parse(new String(buffer, 45, 3)));
+			position[1] = Double.Parse(new String(buffer, 48, 20), NumberStyles.Float, provider) * Math.Pow(10, int.Parse(new String(buffer, 69, 3)));
 
 			return position;
 		}
