@@ -186,8 +186,8 @@ namespace Jaldefen.Mve.Visualization
             {
                 for (int j = 0; j < rows; ++j)
                 {
-                    byte floatValue = (byte)(-0.02 * ((Point3D)output[i*rows+j]).Z + 150);
-                    HSBColor c = new HSBColor(255, (int)floatValue, 255, 255);
+                    byte hue = (byte)(-0.02 * ((Point3D)output[i*rows+j]).Z + 150);
+                    HSBColor c = new HSBColor(255, hue, 255, 255);
                     jpg_tmp.SetPixel(i, j, c);                    
                 }
             }
@@ -282,7 +282,7 @@ namespace Jaldefen.Mve.Visualization
             double dMin = Math.Min(Math.Min(dR, dG), dB);
             double dMax = Math.Max(Math.Max(dR, dG), dB);
             double dH;
-            HSBColor retval = new HSBColor((int)rgbColor.A, 0, 0, 0);
+            HSBColor retval = new HSBColor(rgbColor.A, 0, 0, 0);
 
             // get B
             retval.B = (byte)(dMax * 255.0d + 0.5d);
